@@ -70,7 +70,7 @@ namespace KWOsInventory
                 ? "\n\nDetails are in the session log:\n" + SessionLog.FilePath
                 : "";
 
-            MessageBox.Show(((ex != null ? ex.Message : null) ?? "unknown error").Trim() + where,
+            MessageBox.Show((ex?.Message ?? "unknown error").Trim() + where,
                             "AD OS Inventory - " + title, MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
