@@ -10,6 +10,6 @@ namespace System.Runtime.CompilerServices
         /// Records the ref-safety rules version for the module; stored unchanged, only one per
         /// module.
         /// </summary>
-        public RefSafetyRulesAttribute(int c) { Version = c; }
+        public RefSafetyRulesAttribute(int version) { Version = version; }
     }
 }
